@@ -23,7 +23,8 @@ namespace Example
         for (int t = 0; t <= 7000; t += 1000)
         {
           ushort at = (ushort)t;
-          Console.WriteLine("  t=" + t + " value=" + Bytebeat.Eval(node, at) + " sample=" + Bytebeat.Sample(node, at, 128));
+          Console.WriteLine("  t=" + t + " value=" + Bytebeat.Eval(node, at)
+              + " sample=" + Bytebeat.Sample(node, at, 128));
         }
       }
     }
