@@ -271,14 +271,15 @@ namespace Aklang2Asm
         if (char.IsDigit(tok[0]))
         {
           int n;
-          // Both the hex digits and the decimal form must fit an int. A longer literal fails here
-          // as a bad number rather than as too big. "0x" alone is rejected by the length check.
+          // The hex digits must fit 32 bits and the decimal form an int. A longer literal fails
+          // here as a bad number rather than as too big. "0x" alone is rejected by the length check.
           bool ok = tok.StartsWith("0x", StringComparison.OrdinalIgnoreCase)
               ? int.TryParse(tok.Substring(2), NumberStyles.AllowHexSpecifier, null, out n)
                   && tok.Length > 2
               : int.TryParse(tok, NumberStyles.None, null, out n);   // just digits, no sign
           if (!ok) throw Fail("bad number '" + tok + "'");
-          if (n > 65535) throw Fail("number '" + tok + "' too big (max. 65535)");
+          // Eight hex digits with the top bit set read as a negative int, so n is compared unsigned.
+          if ((uint)n > 65535) throw Fail("number '" + tok + "' too big (max. 65535)");
           Accept(tok);
           return new Node { Op = Op.Const, Value = (ushort)n };
         }

@@ -79,6 +79,7 @@ namespace Aklang2Asm.Tests
       Assert.Equal("unexpected '*' at 1", Error("*t"));
       Assert.Equal("bad number '2t' at 1", Error("2t"));
       Assert.Equal("number '65536' too big (max. 65535) at 1", Error("65536"));
+      Assert.Equal("number '0x80000000' too big (max. 65535) at 1", Error("0x80000000"));
     }
 
     [Theory]
