@@ -101,8 +101,9 @@ namespace Aklang2Asm
     public static short Sample(Node n, ushort t, byte gain)
     {
       // Worked example: a low byte of 0xFF gives (255-128)<<8 = 32512; at gain 128 that is
-      // 32512*128>>7 = 32512. Gain 255 can pass 32767, and the short cast then wraps.
-      return (short)(((Eval(n, t) & 0xFF) - 128 << 8) * gain >> 7);
+      // 32512*128>>7 = 32512. Gain 255 can pass 32767, so the result is clipped to the 16 bit
+      // range before the short cast, which would otherwise wrap it into a full-scale click.
+      return (short)Math.Clamp(((Eval(n, t) & 0xFF) - 128 << 8) * gain >> 7, short.MinValue, short.MaxValue);
     }
 
     // Removes all whitespace from the formula.

@@ -47,6 +47,9 @@ namespace Aklang2Asm.Tests
     {
       Assert.Equal(32512, Bytebeat.Sample(Bytebeat.Parse("t"), 0xFF, 128));
       Assert.Equal(-256, Bytebeat.Sample(Bytebeat.Parse("t"), 0x17F, 128));
+      // Above gain 128 the scaled value is clipped to the 16-bit range instead of wrapping.
+      Assert.Equal(32767, Bytebeat.Sample(Bytebeat.Parse("t"), 0xFF, 255));
+      Assert.Equal(-32768, Bytebeat.Sample(Bytebeat.Parse("t"), 0, 255));
     }
 
     [Fact]
