@@ -280,7 +280,7 @@ namespace Aklang2Asm
               : int.TryParse(tok, NumberStyles.None, null, out n);   // just digits, no sign
           if (!ok) throw Fail("bad number '" + tok + "'");
           // Eight hex digits with the top bit set read as a negative int, so n is compared unsigned.
-          if ((uint)n > 65535) throw Fail("number '" + tok + "' too big (max. 65535)");
+          if ((uint)n > ushort.MaxValue) throw Fail("number '" + tok + "' too big (max. 65535)");
           Accept(tok);
           return new Node { Op = Op.Const, Value = (ushort)n };
         }
